@@ -1,0 +1,79 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+
+namespace Tests
+{
+    /// <summary>
+    /// Runs a program as its users run it here: a copy of its output folder, started through the
+    /// Windows 7 launcher under Mono, with the stand-ins' settings in the environment.
+    /// </summary>
+    static class Launch
+    {
+        public static readonly string RepoRoot = FindRepoRoot();
+        static readonly string Configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name;
+
+        static string FindRepoRoot()
+        {
+            DirectoryInfo dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "Programs.sln")))
+            {
+                dir = dir.Parent;
+            }
+            return dir.FullName;
+        }
+
+        public static string Output(string project)
+        {
+            return Path.Combine(RepoRoot, project, "bin", Configuration, "net48");
+        }
+
+        public static string Intermediate(string project)
+        {
+            return Path.Combine(RepoRoot, project, "obj", Configuration, "net48");
+        }
+
+        /// <summary>Copies a program's output folder to a new folder of its own.</summary>
+        public static string CopyOutput(string project)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "programs-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            foreach (string file in Directory.GetFiles(Output(project)))
+            {
+                File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
+            }
+            return dir;
+        }
+
+        public static Result Run(string dir, string program, string arguments, Dictionary<string, string> environment)
+        {
+            ProcessStartInfo start = new ProcessStartInfo("mono", "Win7.exe " + program + " " + arguments);
+            start.WorkingDirectory = dir;
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = true;
+            start.RedirectStandardError = true;
+            start.EnvironmentVariables["WINTRUST_ROOTS"] = Path.Combine(RepoRoot, "stubs", "PowerMgmt", "bin", "signing", "trusted.pem");
+            foreach (KeyValuePair<string, string> variable in environment)
+            {
+                start.EnvironmentVariables[variable.Key] = variable.Value;
+            }
+            using (Process process = Process.Start(start))
+            {
+                var error = process.StandardError.ReadToEndAsync();
+                string output = process.StandardOutput.ReadToEnd();
+                if (!process.WaitForExit(120000))
+                {
+                    process.Kill();
+                }
+                return new Result { ExitCode = process.ExitCode, Output = output + error.Result };
+            }
+        }
+
+        public class Result
+        {
+            public int ExitCode;
+            public string Output;
+        }
+    }
+}
