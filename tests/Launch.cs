@@ -34,14 +34,18 @@ namespace Tests
             return Path.Combine(RepoRoot, project, "obj", Configuration, "net48");
         }
 
-        /// <summary>Copies a program's output folder to a new folder of its own.</summary>
+        /// <summary>Copies a program's build output to a new folder of its own.</summary>
         public static string CopyOutput(string project)
         {
             string dir = Path.Combine(Path.GetTempPath(), "programs-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             foreach (string file in Directory.GetFiles(Output(project)))
             {
-                File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
+                // Only the build's programs and libraries: not what earlier runs wrote there.
+                if (file.EndsWith(".exe") || file.EndsWith(".dll") || file.EndsWith(".so"))
+                {
+                    File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
+                }
             }
             return dir;
         }

@@ -463,15 +463,15 @@ namespace ExecSccm
                     // Convert.ToBoolean on a null string gives false.
                     if (Convert.ToBoolean(queryObj["ADV_ExpirationTimeIsGMT"] as String, CultureInfo.CurrentCulture))
                     {
-                        // The rebuilt string is parsed with the current culture. It only parses
-                        // correctly where the culture's date order is month/day/year.
+                        // The rebuilt string is parsed with the invariant culture, whose date
+                        // order is month/day/year whatever the machine's culture.
                         expDate = DateTime.Parse(notime.Substring(4, 2) + "/" + notime.Substring(6, 2) + "/" + notime.Substring(0, 4) + " "
-                            + notime.Substring(8, 2) + ":" + notime.Substring(10, 2) + ":" + notime.Substring(12, 2), CultureInfo.CurrentCulture);
+                            + notime.Substring(8, 2) + ":" + notime.Substring(10, 2) + ":" + notime.Substring(12, 2), CultureInfo.InvariantCulture);
                     }
                     else
                     {
                         expDate = DateTime.Parse(notime.Substring(4, 2) + "/" + notime.Substring(6, 2) + "/" + notime.Substring(0, 4) + " "
-                            + notime.Substring(8, 2) + ":" + notime.Substring(10, 2) + ":" + notime.Substring(12, 2), CultureInfo.CurrentCulture).ToUniversalTime();
+                            + notime.Substring(8, 2) + ":" + notime.Substring(10, 2) + ":" + notime.Substring(12, 2), CultureInfo.InvariantCulture).ToUniversalTime();
                     }
                     if (expDate.CompareTo(now) > 0)
                     {
@@ -531,9 +531,9 @@ namespace ExecSccm
                 return false;
 
             }
-            // If no matching schedule is found, first stays at the current UTC time. PowerMgmt
+            // If no matching schedule is found, first stays at the current local time. PowerMgmt
             // then subtracts the window and treats that as already past.
-            DateTime first = now;
+            DateTime first = DateTime.Now;
             bool firstRun = false;
             foreach (ManagementObject queryObj in searcher.Get())
             {
