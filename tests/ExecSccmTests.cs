@@ -62,6 +62,7 @@ namespace Tests
         [InlineData("-o 1", "Missing required -s switch")]
         [InlineData("-o 2 -s 0", "Invalid Input for -o")]
         [InlineData("-o 1 -s 0 -w 45", "Window delay must be less than 30 minutes")]
+        [InlineData("-o 1 -s 0 -w", "Window delay must be in integer for minutes")]
         public void BadCommandLinePrintsMessageAndUsage(string arguments, string message)
         {
             string dir = Launch.CopyOutput("001_ExecSccm/src");

@@ -149,7 +149,7 @@ namespace ExecSccm
                                     }
 
                                 }
-                                catch (InvalidOperationException)
+                                catch (IndexOutOfRangeException)
                                 {
                                     WriteLog(DateTime.Now + " ParseInput: Window delay must be in integer for minutes");
                                     Console.WriteLine("Window delay must be in integer for minutes");
@@ -813,9 +813,9 @@ namespace ExecSccm
             {
                 DateTime nextEvent = StartTime;
                 // This first moves to the first matching weekday on or after StartTime. Only then
-                // does it step in whole periods. DayOfWeek uses 0 for Sunday, the same numbering
-                // as System.DayOfWeek.
-                while ((int)nextEvent.DayOfWeek != DayOfWeek)
+                // does it step in whole periods. DayOfWeek uses 1 for Sunday, one more than
+                // System.DayOfWeek.
+                while ((int)nextEvent.DayOfWeek + 1 != DayOfWeek)
                 {
                     nextEvent = nextEvent.AddDays(1);
                 }
@@ -869,15 +869,23 @@ namespace ExecSccm
                 // The day is reset to the 1st and the time is kept. Seconds are carried over but
                 // milliseconds are dropped.
                 DateTime nextEvent = new DateTime(startTime.Year, startTime.Month, 1, startTime.Hour, startTime.Minute, startTime.Second);
-                while ((int)nextEvent.DayOfWeek != DayOfWeek)
+                // DayOfWeek uses 1 for Sunday, one more than System.DayOfWeek.
+                while ((int)nextEvent.DayOfWeek + 1 != DayOfWeek)
                 {
                     nextEvent = nextEvent.AddDays(1);
                 }
-                // WeekOrder 0 is treated the same as 1, the first such weekday. WeekOrder 5 adds
-                // 28 days and can run into the next month.
+                // WeekOrder 0 is the last such weekday of the month. WeekOrder 5 adds 28 days and
+                // can run into the next month.
                 if (WeekOrder > 0)
                 {
                     nextEvent = nextEvent.AddDays((WeekOrder - 1) * 7);
+                }
+                else
+                {
+                    while (nextEvent.AddDays(7).Month == nextEvent.Month)
+                    {
+                        nextEvent = nextEvent.AddDays(7);
+                    }
                 }
                 return nextEvent;
             }
@@ -906,22 +914,32 @@ namespace ExecSccm
                 DateTime nextEvent = StartTime;
                 // Moves the day onto MonthDay within StartTime's month. If that month is shorter
                 // than MonthDay, the day wraps into the next month and the loop goes on into
-                // following months until it matches. A MonthDay of 0 only stops once the date
-                // crosses into a month of a different year.
+                // following months until it matches. A MonthDay of 0 is the last day of the month.
                 while (nextEvent.Day < MonthDay)
                 {
                     nextEvent = nextEvent.AddDays(1);
                 }
-                while (nextEvent.Day > MonthDay)
+                while (MonthDay > 0 && nextEvent.Day > MonthDay)
                 {
                     nextEvent = nextEvent.AddDays(-1);
                 }
+                if (MonthDay == 0)
+                {
+                    nextEvent = nextEvent.AddDays(DateTime.DaysInMonth(nextEvent.Year, nextEvent.Month) - nextEvent.Day);
+                }
+                DateTime firstEvent = nextEvent;
+                int months = 0;
                 while (nextEvent.Ticks < noEarlierThanDate.Ticks)
                 {
                     // AddMonths clamps to the month's last day, for example 31 Jan + 1 month gives
-                    // 28 or 29 Feb. Later steps then keep the clamped day. An interval of 0 loops
-                    // forever.
-                    nextEvent = nextEvent.AddMonths(MonthlyInterval);
+                    // 28 or 29 Feb, so each step counts from the first event and a clamped day is
+                    // not kept for later months. An interval of 0 loops forever.
+                    months += MonthlyInterval;
+                    nextEvent = firstEvent.AddMonths(months);
+                    if (MonthDay == 0)
+                    {
+                        nextEvent = nextEvent.AddDays(DateTime.DaysInMonth(nextEvent.Year, nextEvent.Month) - nextEvent.Day);
+                    }
                 }
                 return nextEvent;
             }
