@@ -2,6 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using Xunit;
+
+// One program at a time: under Mono, Turnoff's LoggedOn fails when a process it lists ends before
+// its name is read, as the tests' own short-lived processes would.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Tests
 {
@@ -57,6 +62,8 @@ namespace Tests
             start.UseShellExecute = false;
             start.RedirectStandardOutput = true;
             start.RedirectStandardError = true;
+            // The Windows command stand-ins come first, so this machine's own shutdown is never reached.
+            start.EnvironmentVariables["PATH"] = Path.Combine(RepoRoot, "stubs", "windows") + ":" + Environment.GetEnvironmentVariable("PATH");
             start.EnvironmentVariables["WINTRUST_ROOTS"] = Path.Combine(RepoRoot, "stubs", "PowerMgmt", "bin", "signing", "trusted.pem");
             foreach (KeyValuePair<string, string> variable in environment)
             {

@@ -56,7 +56,7 @@ namespace Turnoff
                     Thread.Sleep(1000);
                     Process.Start("cmd.exe", "/c schtasks.exe /query /xml > \"" + Path.Combine(Application.StartupPath, "tasks.xml") + "\"");
                     Thread.Sleep(1000);
-                    string[] xmlfile = File.ReadAllLines(Path.Combine(Application.StartupPath, "Tasks.xml"));
+                    string[] xmlfile = File.ReadAllLines(Path.Combine(Application.StartupPath, "tasks.xml"));
 
                     bool needtoreadxml = true;
                     string onetask;
@@ -147,10 +147,9 @@ namespace Turnoff
                     else if (comp > 0)
                     {
                         TimeSpan timediff = currenttime.Subtract(earliesttime);
-                        // Only the Hours and Minutes parts are checked, so a gap of one day and a
-                        // few seconds counts as under two minutes; a gap of 5 minutes exits, one
-                        // of 1 minute 59 seconds goes ahead.
-                        if (timediff.Hours > 0)
+                        // A gap of an hour or more, whole days included, exits; so does one of 2
+                        // minutes or more; one of 1 minute 59 seconds goes ahead.
+                        if (timediff.TotalHours >= 1)
                         {
                             Application.Exit();
                             WriteLog(DateTime.Now + " - Turnoff: Exiting. Due to later time. CurrentTime is " + currenttime.ToString() + " and Scheduledtask is " + earliesttime.ToString());
@@ -192,7 +191,7 @@ namespace Turnoff
             string usage = "Invalid parameter found.  Usage: TurnOff.exe [x] or Turnoff.exe -s. x is the number of minutes to shutdown.  Defaults to 1 minute. Or -s to run silently and now";
             WriteLog(DateTime.Now + " - Turnoff: Begin");
 
-            // The version string must contain "NT 6.1.76" or "NT 6.2"; the single & between the
+            // The version string must contain "NT 6.1.76" or "NT 6.2"; the single | between the
             // two Contains calls evaluates both sides.
             if (!(Environment.OSVersion.ToString().ToUpper(CultureInfo.CurrentCulture).Contains("MICROSOFT WINDOWS NT 6.1.76") | Environment.OSVersion.ToString().ToUpper(CultureInfo.CurrentCulture).Contains("MICROSOFT WINDOWS NT 6.2")))
             {
