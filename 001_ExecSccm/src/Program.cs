@@ -923,24 +923,21 @@ namespace ExecSccm
                 {
                     nextEvent = nextEvent.AddDays(-1);
                 }
-                if (MonthDay == 0)
-                {
-                    nextEvent = nextEvent.AddDays(DateTime.DaysInMonth(nextEvent.Year, nextEvent.Month) - nextEvent.Day);
-                }
                 DateTime firstEvent = nextEvent;
                 int months = 0;
-                while (nextEvent.Ticks < noEarlierThanDate.Ticks)
+                do
                 {
                     // AddMonths clamps to the month's last day, for example 31 Jan + 1 month gives
                     // 28 or 29 Feb, so each step counts from the first event and a clamped day is
                     // not kept for later months. An interval of 0 loops forever.
-                    months += MonthlyInterval;
                     nextEvent = firstEvent.AddMonths(months);
                     if (MonthDay == 0)
                     {
                         nextEvent = nextEvent.AddDays(DateTime.DaysInMonth(nextEvent.Year, nextEvent.Month) - nextEvent.Day);
                     }
+                    months += MonthlyInterval;
                 }
+                while (nextEvent.Ticks < noEarlierThanDate.Ticks);
                 return nextEvent;
             }
         }
