@@ -52,12 +52,6 @@ namespace Tests
             return new Dictionary<string, string> { { "WMI_REPOSITORY", Path.Combine(dir, "wmi") } };
         }
 
-        static string Alarm(string dir)
-        {
-            string file = Path.Combine(dir, "AmtAlarm.txt");
-            return File.Exists(file) ? File.ReadAllText(file) : "";
-        }
-
         [Theory]
         [InlineData("-o 1", "Missing required -s switch")]
         [InlineData("-o 2 -s 0", "Invalid Input for -o")]
@@ -80,7 +74,7 @@ namespace Tests
             Launch.Result result = Launch.Run(dir, "ExecSccm.exe", "-o 1 -s 0 -w 10", NoSettings);
             Assert.Equal(1, result.ExitCode);
             Assert.Contains("Files did not pass Digital Signature Checks", result.Output);
-            Assert.Equal("", Alarm(dir));
+            Assert.Equal("", Launch.Recorded(dir, "AmtAlarm.txt"));
         }
 
         [Theory]
@@ -102,7 +96,7 @@ namespace Tests
             Assert.Equal(0, result.ExitCode);
             Assert.Contains("Success is scheduling next wakeup", result.Output);
             string expected = today.AddDays(1).AddHours(5).AddMinutes(7).ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
-            Assert.Equal("Alarm clock set for " + expected + ", recurring, non-TLS, " + authentication, Alarm(dir).Trim());
+            Assert.Equal("Alarm clock set for " + expected + ", recurring, non-TLS, " + authentication, Launch.Recorded(dir, "AmtAlarm.txt").Trim());
             Assert.DoesNotContain("secret", File.ReadAllText(Path.Combine(dir, "ExecSccm.log")));
         }
 
@@ -119,7 +113,7 @@ namespace Tests
 
             Assert.Equal(1, result.ExitCode);
             Assert.Contains("Alarm time with window of time is earlier than current time", result.Output);
-            Assert.Equal("", Alarm(dir));
+            Assert.Equal("", Launch.Recorded(dir, "AmtAlarm.txt"));
         }
 
         [Fact]
@@ -135,7 +129,7 @@ namespace Tests
             Launch.Result result = Launch.Run(dir, "ExecSccm.exe", "-o 0 -s 1 -w 0", settings);
 
             Assert.Equal(0, result.ExitCode);
-            Assert.StartsWith("Alarm clock set for " + tomorrow.AddHours(6).ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) + ", once, TLS", Alarm(dir));
+            Assert.StartsWith("Alarm clock set for " + tomorrow.AddHours(6).ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) + ", once, TLS", Launch.Recorded(dir, "AmtAlarm.txt"));
         }
     }
 }

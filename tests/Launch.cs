@@ -55,6 +55,13 @@ namespace Tests
             return dir;
         }
 
+        /// <summary>What a stand-in recorded in a file of the run's folder; empty when nothing.</summary>
+        public static string Recorded(string dir, string fileName)
+        {
+            string file = Path.Combine(dir, fileName);
+            return File.Exists(file) ? File.ReadAllText(file) : "";
+        }
+
         public static Result Run(string dir, string program, string arguments, Dictionary<string, string> environment)
         {
             ProcessStartInfo start = new ProcessStartInfo("mono", "Win7.exe " + program + " " + arguments);

@@ -28,19 +28,13 @@ namespace Tests
             };
         }
 
-        static string ShutdownRequests(string dir)
-        {
-            string file = Path.Combine(dir, "shutdown-requests.txt");
-            return File.Exists(file) ? File.ReadAllText(file) : "";
-        }
-
         [Fact]
         public void ZeroMinutesPowersOffAtOnce()
         {
             string dir = Launch.CopyOutput("002_Turnoff/src");
             Launch.Result result = Launch.Run(dir, "Turnoff.exe", "0", TaskStore(dir, "CalendarTrigger", DateTime.Now));
             Assert.Equal(0, result.ExitCode);
-            Assert.Contains("shutdown /p /f", ShutdownRequests(dir));
+            Assert.Contains("shutdown /p /f", Launch.Recorded(dir, "shutdown-requests.txt"));
         }
 
         [Fact]
@@ -49,7 +43,7 @@ namespace Tests
             string dir = Launch.CopyOutput("002_Turnoff/src");
             Launch.Result result = Launch.Run(dir, "Turnoff.exe", "0", TaskStore(dir, "TimeTrigger", DateTime.Now.AddDays(-1).AddMinutes(-1)));
             Assert.Equal(1, result.ExitCode);
-            Assert.Equal("", ShutdownRequests(dir));
+            Assert.Equal("", Launch.Recorded(dir, "shutdown-requests.txt"));
             Assert.Contains("Exiting. Due to later time", File.ReadAllText(Path.Combine(dir, "Turnoff.log")));
         }
 
@@ -72,7 +66,7 @@ namespace Tests
             {
                 Launch.Result result = Launch.Run(dir, "Turnoff.exe", "-s", TaskStore(dir, "CalendarTrigger", DateTime.Now));
                 Assert.Equal(0, result.ExitCode);
-                Assert.Equal(signedIn ? "" : "/p /f", ShutdownRequests(dir).Trim().Split(new[] { "shutdown " }, StringSplitOptions.None).Last());
+                Assert.Equal(signedIn ? "" : "/p /f", Launch.Recorded(dir, "shutdown-requests.txt").Trim().Split(new[] { "shutdown " }, StringSplitOptions.None).Last());
             }
             finally
             {
