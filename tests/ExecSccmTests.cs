@@ -24,7 +24,7 @@ namespace Tests
 
         /// <summary>
         /// Writes a WMI repository for the stand-in: software distributions as
-        /// "ID|manufacturer|expiry or empty", each with the schedule tokens that follow it.
+        /// "ID|manufacturer or empty|expiry or empty", each with the schedule tokens that follow it.
         /// </summary>
         static Dictionary<string, string> Repository(string dir, params string[][] advertisements)
         {
@@ -36,7 +36,10 @@ namespace Tests
             {
                 string[] fields = advertisement[0].Split('|');
                 distributions.Add("ADV_AdvertisementID=" + fields[0]);
-                distributions.Add("PKG_Manufacturer=" + fields[1]);
+                if (fields[1].Length > 0)
+                {
+                    distributions.Add("PKG_Manufacturer=" + fields[1]);
+                }
                 if (fields[2].Length > 0)
                 {
                     distributions.Add("ADV_ExpirationTime=" + fields[2] + ".000000+000");
@@ -86,9 +89,10 @@ namespace Tests
             string dir = Launch.CopyOutput("001_ExecSccm/src");
             Dictionary<string, string> settings = Repository(dir,
                 new[] { "PS1|POWERON|" + today.AddYears(1).ToString("yyyyMMdd", CultureInfo.InvariantCulture) + "000000",
-                    NonRecurring(today.AddDays(3).AddHours(10)), NonRecurring(today.AddDays(1).AddHours(5).AddMinutes(17)), NonRecurring(today.AddDays(2)) },
-                new[] { "PS2|PowerOn|", NonRecurring(today.AddDays(1).AddHours(8)) },
+                    NonRecurring(today.AddDays(-1)), NonRecurring(today.AddDays(3).AddHours(10)), NonRecurring(today.AddDays(1).AddHours(5).AddMinutes(17)), NonRecurring(today.AddDays(2)) },
+                new[] { "PS2|PowerOn|", NonRecurring(today.AddDays(1).AddHours(8)), NonRecurring(today.AddDays(-2)) },
                 new[] { "PS3|Contoso|", NonRecurring(today.AddDays(1)) },
+                new[] { "PS5||", NonRecurring(today.AddDays(1)) },
                 new[] { "PS4|POWERON|20240101000000", NonRecurring(today.AddDays(1).AddHours(1)) });
 
             Launch.Result result = Launch.Run(dir, "ExecSccm.exe", "-o 1 -s 0 -w 10 " + credentials, settings);
@@ -114,6 +118,20 @@ namespace Tests
             Assert.Equal(1, result.ExitCode);
             Assert.Contains("Alarm time with window of time is earlier than current time", result.Output);
             Assert.Equal("", Launch.Recorded(dir, "AmtAlarm.txt"));
+        }
+
+        [Fact]
+        public void GmtScheduleIsSetInLocalTime()
+        {
+            DateTime utc = DateTime.SpecifyKind(DateTime.Today.AddDays(1).AddHours(6), DateTimeKind.Utc);
+            string dir = Launch.CopyOutput("001_ExecSccm/src");
+            Dictionary<string, string> settings = Repository(dir, new[] { "PS1|POWERON|", Token(utc, 1, 1).ToString("X16", CultureInfo.InvariantCulture) });
+            settings["TZ"] = "America/New_York";
+
+            Launch.Result result = Launch.Run(dir, "ExecSccm.exe", "-o 0 -s 1 -w 0", settings);
+
+            DateTime local = TimeZoneInfo.ConvertTimeFromUtc(utc, TimeZoneInfo.FindSystemTimeZoneById("America/New_York"));
+            Assert.StartsWith("Alarm clock set for " + local.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture), Launch.Recorded(dir, "AmtAlarm.txt"));
         }
 
         [Fact]

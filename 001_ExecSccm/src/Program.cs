@@ -218,6 +218,13 @@ namespace ExecSccm
                                 error = true;
                                 break;
                             }
+                            catch (OverflowException)
+                            {
+                                Console.WriteLine("Invalid Input for -o");
+                                WriteLog(DateTime.Now + " - ParseInput: Unable to convert input to -o.");
+                                error = true;
+                                break;
+                            }
                         case "-s":
                             if (error)
                             {
@@ -257,6 +264,13 @@ namespace ExecSccm
                                 break;
                             }
                             catch (FormatException)
+                            {
+                                Console.WriteLine("Invalid input for -s");
+                                WriteLog(DateTime.Now + " - ParseInput: Unable to store tls settings.");
+                                error = true;
+                                break;
+                            }
+                            catch (OverflowException)
                             {
                                 Console.WriteLine("Invalid input for -s");
                                 WriteLog(DateTime.Now + " - ParseInput: Unable to store tls settings.");
@@ -449,7 +463,8 @@ namespace ExecSccm
             {
                 Console.WriteLine(queryObj.ToString());
                 WriteLog(DateTime.Now + " - GetTokens: Received First SoftwareDistribution Object.  " + queryObj.ToString());
-                string sPKGFlag = queryObj["PKG_Manufacturer"] as String;
+                // An advertisement without a manufacturer is read as an empty one and skipped.
+                string sPKGFlag = queryObj["PKG_Manufacturer"] as String ?? "";
                 if (queryObj["ADV_ExpirationTime"] != null)
                 {
                     DateTime expDate;
@@ -476,7 +491,7 @@ namespace ExecSccm
                     if (expDate.CompareTo(now) > 0)
                     {
                         // Only advertisements whose PKG_Manufacturer is POWERON, in any case, are
-                        // kept. A null manufacturer throws NullReferenceException here.
+                        // kept.
                         if (sPKGFlag.ToUpper(CultureInfo.CurrentCulture).Equals("POWERON"))
                         {
                             listAdvertisements.Add(queryObj["ADV_AdvertisementID"] as String);
@@ -567,7 +582,9 @@ namespace ExecSccm
                             first = EarliestTimeForOneTask();
                             Console.WriteLine("Saving First Date/Time stamp " + first);
                             WriteLog(DateTime.Now + " - GetTokens: First Date saved is " + first);
-                            firstRun = true;
+                            // A time already past, such as a one-time schedule that has run, is
+                            // kept only until a later token gives one that is not.
+                            firstRun = DateTime.Compare(first, now.ToLocalTime()) >= 0;
                         }
                         else
                         {
@@ -580,7 +597,12 @@ namespace ExecSccm
                             int test = DateTime.Compare(first, newTime);
                             // Keeps the earliest next-run time across every token of every
                             // matching advertisement.
-                            if (test < 0)
+                            if (DateTime.Compare(newTime, now.ToLocalTime()) < 0)
+                            {
+                                Console.WriteLine("No change is made on returned token.  Skipping since past: " + newTime);
+                                WriteLog(DateTime.Now + " - GetTokens: Save previous Date/Time. New token is earlier than now.  No change.  Skipping: " + newTime);
+                            }
+                            else if (test < 0)
                             {
                                 Console.WriteLine("No change is made on returned token.  Skipping since Later: " + newTime);
                                 WriteLog(DateTime.Now + " - GetTokens: Save previous Date/Time. New token is later than current saved.  No change.  Skipping: " + newTime);
@@ -622,8 +644,13 @@ namespace ExecSccm
             // each call, and a non-hex string throws FormatException.
             UInt64 token = UInt64.Parse(Config.Token, NumberStyles.HexNumber, CultureInfo.CurrentCulture);
             SMS_ST_Base schedule = SMS_ST_Base.Create(token);
-            // The "no earlier than" bound is local DateTime.Now, while GetTokens compares expiry
-            // dates in UTC.
+            // A token with the GMT flag holds UTC times, so its next run is found against UTC now
+            // and returned in local time. Otherwise the "no earlier than" bound is local
+            // DateTime.Now, while GetTokens compares expiry dates in UTC.
+            if (schedule.IsGMT == 1)
+            {
+                return DateTime.SpecifyKind(schedule.NextEvent(now.ToUniversalTime()), DateTimeKind.Utc).ToLocalTime();
+            }
             return schedule.NextEvent(now);
         }
 
@@ -965,8 +992,8 @@ namespace ExecSccm
 
             // When the log has grown past 2000 lines it is trimmed instead of appended to. The
             // oldest lines are dropped, and the kept part starts at the next "ExecSccm - Begin"
-            // line, so a run is never cut in half. The message that triggered the trim is not
-            // written.
+            // line, so a run is never cut in half. The message that triggered the trim closes the
+            // trimmed log.
             if (lines > 2000)
             {
                 string temp_file = Path.Combine(Application.StartupPath, "ExecSccm_tmp.log");
@@ -991,6 +1018,7 @@ namespace ExecSccm
                             }
 
                         }
+                        sw.WriteLine(information);
 
                     }
                     

@@ -50,12 +50,9 @@ namespace Turnoff
                 try
                 {
                     // The old export is removed first so a failed query cannot leave a stale file
-                    // to be read; each one-second sleep gives the separate cmd process time to
-                    // finish because Start does not wait.
-                    Process.Start("cmd.exe", "/c del /f \"" + Path.Combine(Application.StartupPath, "tasks.xml") + "\"");
-                    Thread.Sleep(1000);
-                    Process.Start("cmd.exe", "/c schtasks.exe /query /xml > \"" + Path.Combine(Application.StartupPath, "tasks.xml") + "\"");
-                    Thread.Sleep(1000);
+                    // to be read; each cmd process is waited for, as Start does not wait.
+                    Process.Start("cmd.exe", "/c del /f \"" + Path.Combine(Application.StartupPath, "tasks.xml") + "\"").WaitForExit();
+                    Process.Start("cmd.exe", "/c schtasks.exe /query /xml > \"" + Path.Combine(Application.StartupPath, "tasks.xml") + "\"").WaitForExit();
                     string[] xmlfile = File.ReadAllLines(Path.Combine(Application.StartupPath, "tasks.xml"));
 
                     bool needtoreadxml = true;
@@ -63,7 +60,7 @@ namespace Turnoff
                     bool isdaily = false;
                     DateTime earliesttime = DateTime.Now;
                     // Walks the exported XML line by line and stops at the first task whose name
-                    // line contains "Shutdown" and that has an Enabled>true line after it.
+                    // line contains "Shutdown" and that has an Enabled>true line before its </Task>.
                     for (int i = 0; i < xmlfile.Count(); i++)
                     {
                         onetask = xmlfile[i];
@@ -73,8 +70,9 @@ namespace Turnoff
 
 
                             // The inner loop keeps advancing the same index i, so the outer loop
-                            // carries on after the lines already consumed; if no Enabled>true line
-                            // follows, i runs past the end and throws.
+                            // carries on after the lines already consumed; a task with no
+                            // Enabled>true line ends at its </Task> and what was read of it is
+                            // dropped.
                             do
                             {
                                 i++;
@@ -119,7 +117,12 @@ namespace Turnoff
                                 }
 
 
-                            } while (needtoreadxml == true);
+                            } while (needtoreadxml == true && !onetask.Contains("</Task>"));
+                            if (needtoreadxml == true)
+                            {
+                                isdaily = false;
+                                earliesttime = DateTime.Now;
+                            }
                         }
 
                         if (needtoreadxml == false)
@@ -172,7 +175,7 @@ namespace Turnoff
                 {
                     tries++;
                     // The fifth missing file ends the run; IOException retries below wait 30
-                    // seconds and share the same counter, which stops at 6.
+                    // seconds, share the same counter and end the run when it reaches 6.
                     if (tries == 5)
                     {
                         Console.WriteLine("Issues creating xml file");
@@ -185,6 +188,12 @@ namespace Turnoff
                 {
                     Thread.Sleep(30000);
                     tries++;
+                    if (tries == 6)
+                    {
+                        Console.WriteLine("Issues reading xml file");
+                        WriteLog(DateTime.Now + " - Turnoff: Exiting since xml file cannot be read");
+                        return 1;
+                    }
                 }
             } while (tries < 6);
 
@@ -338,7 +347,7 @@ namespace Turnoff
 
         /// <summary>
         /// Each call first counts the lines of the current log; over 2000 lines, the file is
-        /// trimmed and this call's message is not written.
+        /// trimmed and this call's message closes it.
         /// </summary>
         public static void WriteLog(string information)
         {
@@ -394,6 +403,7 @@ namespace Turnoff
                                 writer.WriteLine(line);
                             }
                         }
+                        writer.WriteLine(information);
                     }
                 }
 
