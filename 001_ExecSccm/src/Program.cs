@@ -561,22 +561,22 @@ namespace ExecSccm
                 {
                     Console.WriteLine("PKGID found is " + sPkgID);
                     WriteLog(DateTime.Now + " - GetTokens: Package ID is " + sPkgID);
-                    string[] listTriggers = (string[])(queryObj["Triggers"] as String[]);
+                    string[] listTriggers = queryObj["Triggers"] as String[];
                     // Only the first trigger is used. Its text after the first '=' is taken as a
                     // run of 16-hex-digit schedule tokens placed back to back.
                     string strTrig = listTriggers[0];
-                    string[] splitMACHINE_POLICY = strTrig.Split('=');
-                    string sScheduledToken = splitMACHINE_POLICY[1];
+                    string[] triggerParts = strTrig.Split('=');
+                    string sScheduledToken = triggerParts[1];
                     Console.WriteLine("ScheduledToken is " + sScheduledToken);
                     WriteLog(DateTime.Now + " - GetTokens: ScheduledToken is " + sScheduledToken);
                     // Consumes the token string 16 characters at a time. A length that is not a
                     // multiple of 16 makes Substring throw on the last piece.
                     for (int i = 0; i < sScheduledToken.Length; i = i + 16)
                     {
-                        string monthToken = sScheduledToken.Substring(i, 16);
-                        Console.WriteLine("16bit token is " + monthToken);
-                        WriteLog(DateTime.Now + " GetTokens: 16bit token is " + monthToken);
-                        Config.Token = monthToken;
+                        string token = sScheduledToken.Substring(i, 16);
+                        Console.WriteLine("16bit token is " + token);
+                        WriteLog(DateTime.Now + " GetTokens: 16bit token is " + token);
+                        Config.Token = token;
                         if (!firstRun)
                         {
                             first = EarliestTimeForOneTask();
@@ -594,7 +594,7 @@ namespace ExecSccm
                             //0		                                                        first is the same time as second.
                             //Less than zero	                                            first is earlier than second.
                             //Greater than zero	                                            first is later than second.
-                            int test = DateTime.Compare(first, newTime);
+                            int comparison = DateTime.Compare(first, newTime);
                             // Keeps the earliest next-run time across every token of every
                             // matching advertisement.
                             if (DateTime.Compare(newTime, now.ToLocalTime()) < 0)
@@ -602,12 +602,12 @@ namespace ExecSccm
                                 Console.WriteLine("No change is made on returned token.  Skipping since past: " + newTime);
                                 WriteLog(DateTime.Now + " - GetTokens: Save previous Date/Time. New token is earlier than now.  No change.  Skipping: " + newTime);
                             }
-                            else if (test < 0)
+                            else if (comparison < 0)
                             {
                                 Console.WriteLine("No change is made on returned token.  Skipping since Later: " + newTime);
                                 WriteLog(DateTime.Now + " - GetTokens: Save previous Date/Time. New token is later than current saved.  No change.  Skipping: " + newTime);
                             }
-                            else if (test == 0)
+                            else if (comparison == 0)
                             {
                                 Console.WriteLine("No change is made on returned token.  Skipping since same time: " + newTime);
                                 WriteLog(DateTime.Now + " - GetTokens: Save previous Date/Time. New token is same as current saved.  No change. Skipping: " + newTime);
@@ -1091,13 +1091,13 @@ namespace ExecSccm
             // The alarm is moved earlier by Window minutes. SetAlarm comes from schedule times
             // built against local now, and here it is compared with local now again.
             Config.SetAlarm = Config.SetAlarm.AddMinutes(-(Config.Window));
-            int test = DateTime.Compare(Config.SetAlarm, DateTime.Now);
+            int comparison = DateTime.Compare(Config.SetAlarm, DateTime.Now);
             //DateTime.Compare(t1, t2) where t1 = first and t2 = newTime
             //Returns - an integer indicating whether first instant(alarm instant) occurs before, at the same time, or after second instant, as indicated in the following table.
             //0		                                                        first is the same time as second.
             //Less than zero	                                            first is earlier than second.
             //Greater than zero	                                            first is later than second.
-            if (test < 0)
+            if (comparison < 0)
             {
                 //Alarm time is earlier than current time.
                 WriteLog(DateTime.Now + " - PowerMgmt: Alarm time with window of time is earlier than current time. Exiting.");
