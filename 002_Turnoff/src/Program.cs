@@ -29,7 +29,7 @@ namespace Turnoff
                 // Any first argument other than -S, compared case-insensitively, leaves Silent
                 // false; with no arguments at all args[0] throws and the catch below does the
                 // same.
-                if (args[0].ToString().ToUpper(CultureInfo.CurrentCulture).Equals("-S"))
+                if (args[0].ToUpper(CultureInfo.CurrentCulture).Equals("-S"))
                 {
                     Silent = true;
                 }
@@ -56,16 +56,16 @@ namespace Turnoff
                     string[] xmlfile = File.ReadAllLines(Path.Combine(Application.StartupPath, "tasks.xml"));
 
                     bool needtoreadxml = true;
-                    string onetask;
+                    string xmlLine;
                     bool isdaily = false;
                     DateTime earliesttime = DateTime.Now;
                     // Walks the exported XML line by line and stops at the first task whose name
                     // line contains "Shutdown" and that has an Enabled>true line before its </Task>.
                     for (int i = 0; i < xmlfile.Count(); i++)
                     {
-                        onetask = xmlfile[i];
+                        xmlLine = xmlfile[i];
 
-                        if (onetask.Contains("Shutdown"))
+                        if (xmlLine.Contains("Shutdown"))
                         {
 
 
@@ -76,48 +76,45 @@ namespace Turnoff
                             do
                             {
                                 i++;
-                                onetask = xmlfile[i];
+                                xmlLine = xmlfile[i];
 
-                                if (onetask.Contains("CalendarTrigger"))
+                                if (xmlLine.Contains("CalendarTrigger"))
                                 {
                                     isdaily = true;
                                 }
 
-                                if (onetask.Contains("StartBoundary"))
+                                if (xmlLine.Contains("StartBoundary"))
                                 {
                                     // Pulls the time out of a line such as
                                     // <StartBoundary>2014-03-05T22:30:00</StartBoundary>:
                                     // splitting on > then < gives "2014-03-05T22:30:00", on T
                                     // gives the date and "22:30:00", and on : gives hours and
                                     // minutes.
-                                    string[] tmparray = onetask.Split(">".ToCharArray());
-                                    string tmp2 = tmparray[1].ToString();
-                                    string[] tmparray2 = tmp2.Split("<".ToCharArray());
-                                    string tmp3 = tmparray2[0].ToString();
-                                    string[] tmparray3 = tmp3.Split("T".ToCharArray());
-                                    string tmp4 = tmparray3[1].ToString();
-                                    string[] tmparray4 = tmp4.Split(":".ToCharArray());
+                                    string[] tagParts = xmlLine.Split(">".ToCharArray());
+                                    string[] valueParts = tagParts[1].Split("<".ToCharArray());
+                                    string[] dateAndTime = valueParts[0].Split("T".ToCharArray());
+                                    string[] hoursAndMinutes = dateAndTime[1].Split(":".ToCharArray());
 
                                     // A calendar trigger repeats, so only its clock time is kept
                                     // and placed on today's date; any other trigger keeps its own
                                     // date.
                                     if (isdaily == true)
                                     {
-                                        earliesttime = DateTime.Parse(DateTime.Now.Year + "/" + DateTime.Now.Month + "/" + DateTime.Now.Day + " " + tmparray4[0] + ":" + tmparray4[1], CultureInfo.CurrentCulture);
+                                        earliesttime = DateTime.Parse(DateTime.Now.Year + "/" + DateTime.Now.Month + "/" + DateTime.Now.Day + " " + hoursAndMinutes[0] + ":" + hoursAndMinutes[1], CultureInfo.CurrentCulture);
                                     }
                                     else
                                     {
-                                        earliesttime = DateTime.Parse(tmparray3[0] + " " + tmparray4[0] + ":" + tmparray4[1], CultureInfo.CurrentCulture);
+                                        earliesttime = DateTime.Parse(dateAndTime[0] + " " + hoursAndMinutes[0] + ":" + hoursAndMinutes[1], CultureInfo.CurrentCulture);
                                     }
                                 }
 
-                                if (onetask.Contains("Enabled>true"))
+                                if (xmlLine.Contains("Enabled>true"))
                                 {
                                     needtoreadxml = false;
                                 }
 
 
-                            } while (needtoreadxml == true && !onetask.Contains("</Task>"));
+                            } while (needtoreadxml == true && !xmlLine.Contains("</Task>"));
                             if (needtoreadxml == true)
                             {
                                 isdaily = false;
@@ -320,23 +317,23 @@ namespace Turnoff
             // and explorer are running; a match anywhere in the name is enough.
             Process[] prs = Process.GetProcesses();
             bool winlogon = false;
-            bool explore = false;
+            bool explorer = false;
 
             foreach (Process pr in prs)
             {
-                if (pr.ProcessName.ToLower(CultureInfo.CurrentCulture).ToString().Contains("winlogon"))
+                if (pr.ProcessName.ToLower(CultureInfo.CurrentCulture).Contains("winlogon"))
                 {
                     WriteLog(DateTime.Now + ": LoggedOn - found winlogon");
                     winlogon = true;
                 }
-                if (pr.ProcessName.ToLower(CultureInfo.CurrentCulture).ToString().Contains("explorer"))
+                if (pr.ProcessName.ToLower(CultureInfo.CurrentCulture).Contains("explorer"))
                 {
                     WriteLog(DateTime.Now + ": LoggedOn - found explore");
-                    explore = true;
+                    explorer = true;
                 }
             }
 
-            if (winlogon & explore)
+            if (winlogon & explorer)
             {
                 WriteLog(DateTime.Now + ": LoggedOn - Found both winlogon and explorer");
                 return true;
@@ -351,22 +348,22 @@ namespace Turnoff
         /// </summary>
         public static void WriteLog(string information)
         {
-            string configPath = "";
+            string logPath = "";
 
             if (Silent == true)
             {
-                configPath = Path.Combine(Application.StartupPath, "TurnoffLO.log");
+                logPath = Path.Combine(Application.StartupPath, "TurnoffLO.log");
 
             }
             else
             {
-                configPath = Path.Combine(Application.StartupPath, "Turnoff.log");
+                logPath = Path.Combine(Application.StartupPath, "Turnoff.log");
             }
 
             int counter = 0;
             try
             {
-                using (StreamReader reader = File.OpenText(configPath))
+                using (StreamReader reader = File.OpenText(logPath))
                 {
                     while (reader.ReadLine() != null)
                     {
@@ -382,22 +379,22 @@ namespace Turnoff
             {
                 string tempFile = Path.Combine(Application.StartupPath, "Turnoff_tmp.log");
                 string line = null;
-                int tmp = 0;
-                int max = 0;
+                int lineNumber = 0;
+                int linesToDrop = 0;
                 bool found = false;
-                max = counter - 2000;
+                linesToDrop = counter - 2000;
 
-                using (StreamReader reader = new StreamReader(configPath))
+                using (StreamReader reader = new StreamReader(logPath))
                 {
                     using (StreamWriter writer = new StreamWriter(tempFile))
                     {
                         while ((line = reader.ReadLine()) != null)
                         {
-                            tmp++;
+                            lineNumber++;
                             // Skips the oldest counter - 2000 lines, then starts copying at the
                             // next "Turnoff: Begin" line so the kept log opens on a whole run;
                             // with 2300 lines, copying can begin no earlier than line 301.
-                            if (tmp > max & (line.Contains("Turnoff: Begin") | found == true))
+                            if (lineNumber > linesToDrop & (line.Contains("Turnoff: Begin") | found == true))
                             {
                                 found = true;
                                 writer.WriteLine(line);
@@ -409,14 +406,14 @@ namespace Turnoff
 
                 // The temp file is written fully before the log is replaced, so the log stays
                 // whole if trimming fails before this point.
-                File.Delete(configPath);
-                File.Copy(tempFile, configPath);
+                File.Delete(logPath);
+                File.Copy(tempFile, logPath);
                 File.Delete(tempFile);
                 return;
             }
-            StreamWriter writer2 = new StreamWriter(configPath, true);
-            writer2.WriteLine(information);
-            writer2.Close();
+            StreamWriter logWriter = new StreamWriter(logPath, true);
+            logWriter.WriteLine(information);
+            logWriter.Close();
         }
     }
 }
